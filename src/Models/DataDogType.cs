@@ -1,0 +1,8 @@
+namespace SEA.App.Models
+{
+    public enum DataDogType
+    {
+        Info,
+        Error
+    }
+}

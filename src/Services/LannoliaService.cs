@@ -174,14 +174,14 @@ namespace SEA.App.Services
         {
             var buffer = new byte[81920];
             long copied = 0;
-            int read;
+            int read, progress = 0;
             ProgressBarChanged?.Invoke(this, 0);
             while ((read = await source.ReadAsync(buffer, 0, buffer.Length)) > 0)
             {
                 await target.WriteAsync(buffer, 0, read);
                 copied += read;
-                if (length > 0)
-                    ProgressBarChanged?.Invoke(this, (int) (copied * 100 / length));
+                if (length > 0 && copied * 100 / length > progress)
+                    ProgressBarChanged?.Invoke(this, progress = (int) (copied * 100 / length));
             }
 
             ProgressBarChanged?.Invoke(this, 100);

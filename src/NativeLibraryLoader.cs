@@ -101,7 +101,7 @@ namespace SEA.App
             return ptr != IntPtr.Zero;
         }
 
-        private static bool IsMono()
+        internal static bool IsMono()
         {
             return Type.GetType("Mono.Runtime") != null;
         }

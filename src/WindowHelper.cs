@@ -13,7 +13,7 @@ namespace SEA.App
 
         public static bool StartProcessInForeground(Process process)
         {
-            var isMono = Type.GetType("Mono.Runtime") != null;
+            var isMono = NativeLibraryLoader.IsMono();
             if (isMono)
             {
                 //Mono has no shell file associations: the desktop's opener starts the document's editor

@@ -26,6 +26,7 @@ namespace SEA.App
         private readonly LannoliaService _client;
         private const int PortInUse = -2146232800;
         private const int ProxyIssue = -2146233079;
+        private const int SofficeAttempts = 1000;
         private const string InstalledUsingRegistryKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\WOW6432Node\Lannolia\LannoliaEdit";
         private const string InstalledUsingValueName = "InstalledUsing";
         private readonly string _path = Path.Combine(Path.GetTempPath(), "SEAFiles");
@@ -398,6 +399,7 @@ namespace SEA.App
                     }
                     
                     proc = processes.First();
+                    proc.EnableRaisingEvents = true;
                     processName = proc.ProcessName;
                     proc.Exited += Proc_Exited;
                 }
@@ -413,7 +415,7 @@ namespace SEA.App
                     w.Start();
                 }
 
-                await _client.Acknowledge(new LannoliaAsset {AckUrl = request.AckUrl, SessionId = request.SessionGuid}, success, "");
+                await _client.Acknowledge(new LannoliaAsset {AckUrl = request.AckUrl, SessionId = request.SessionGuid}, true, "");
                 _dataDogApiClient.RegisterEvent("Lannolia Edit Acknowledge", "Success: true", "", DataDogType.Info);
             }
             catch (Exception ex)
@@ -424,6 +426,8 @@ namespace SEA.App
                 
                 _dataDogApiClient.RegisterEvent("Lannolia Edit Acknowledge", "Success: false", "", DataDogType.Error);
                 await _client.Acknowledge(new LannoliaAsset {AckUrl = request.AckUrl, SessionId = request.SessionGuid}, false, ex.Message);
+                _notificationService.Error("Error opening " + request.Name);
+                return;
             }
 
             _notificationService.Info("Opened " + request.Name + " in " + GetProcessDisplayName(_watchers.FirstOrDefault(x => x.WatchedFile == request.LocalFilePath)?.ProcessName), true);
@@ -450,8 +454,11 @@ namespace SEA.App
             if (image == "swriter" || image == "scalc" || image == "simpress")
             {
                 var processes = Process.GetProcessesByName("soffice.bin");
+                var attempts = 0;
                 while (processes.Length != 1)
                 {
+                    if (attempts++ == SofficeAttempts)
+                        throw new Exception("Found " + processes.Length + " instances of soffice.bin running.");
                     processes = Process.GetProcessesByName("soffice.bin");
                     System.Threading.Tasks.Task.Delay(10).Wait();
                 }

@@ -22,7 +22,7 @@ namespace SEA.App
         [DllImport("api-ms-win-core-libraryloader-l1-1-0", SetLastError = true)]
         private static extern IntPtr GetModuleHandle(string lpModuleName);
 
-        [DllImport("api-ms-win-core-libraryloader-l1-1-0")]
+        [DllImport("api-ms-win-core-sysinfo-l1-1-0")]
         private static extern void GetSystemInfo(out SystemInfo lpSystemInfo);
 
         public static bool TryLoad(string dllName)

@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using SEA.App.Models;
+using SEA.App.Properties;
 
 namespace SEA.LocalServer
 {
@@ -45,7 +46,15 @@ namespace SEA.LocalServer
         private async Task Handle(HttpContext context)
         {
             var response = context.Response;
-            response.Headers["Access-Control-Allow-Origin"] = "*";
+            //Only the Lannolia page may send actions: a browser names the page that sends a request
+            var origin = context.Request.Headers["Origin"];
+            if (origin.Count > 0 && origin != Resources.LannoliaOrigin)
+            {
+                response.StatusCode = 403;
+                return;
+            }
+
+            response.Headers["Access-Control-Allow-Origin"] = Resources.LannoliaOrigin;
             response.Headers["Access-Control-Allow-Headers"] = "*";
             response.Headers["Access-Control-Allow-Private-Network"] = "true";
             if (HttpMethods.IsOptions(context.Request.Method))

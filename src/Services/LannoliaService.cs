@@ -45,16 +45,18 @@ namespace SEA.App.Services
 
         public async Task<string> DownloadAsset(LannoliaAsset asset)
         {
-            var response = await Send(() => new HttpRequestMessage(HttpMethod.Get, asset.DownloadUrl));
-            if ((int) response.StatusCode == UpgradeRequired)
-                return null;
+            using (var response = await Send(() => new HttpRequestMessage(HttpMethod.Get, asset.DownloadUrl)))
+            {
+                if ((int) response.StatusCode == UpgradeRequired)
+                    return null;
 
-            response.EnsureSuccessStatusCode();
-            var disposition = response.Content.Headers.ContentDisposition;
-            var fileName = (disposition?.FileNameStar ?? disposition?.FileName)?.Trim('"');
-            var filePath = Path.Combine(_path, asset.SessionId.ToString(), Path.GetFileName(string.IsNullOrEmpty(fileName) ? asset.MetadataName : fileName));
-            await Save(response, filePath);
-            return filePath;
+                response.EnsureSuccessStatusCode();
+                var disposition = response.Content.Headers.ContentDisposition;
+                var fileName = (disposition?.FileNameStar ?? disposition?.FileName)?.Trim('"');
+                var filePath = Path.Combine(_path, asset.SessionId.ToString(), Path.GetFileName(string.IsNullOrEmpty(fileName) ? asset.MetadataName : fileName));
+                await Save(response, filePath);
+                return filePath;
+            }
         }
 
         public async Task Acknowledge(LannoliaAsset asset, bool success, string message)
@@ -62,8 +64,8 @@ namespace SEA.App.Services
             try
             {
                 var body = JsonConvert.SerializeObject(new {sessionId = asset.SessionId, success, message});
-                var response = await Send(() => new HttpRequestMessage(HttpMethod.Post, asset.AckUrl) {Content = new StringContent(body, Encoding.UTF8, "application/json")});
-                response.EnsureSuccessStatusCode();
+                using (var response = await Send(() => new HttpRequestMessage(HttpMethod.Post, asset.AckUrl) {Content = new StringContent(body, Encoding.UTF8, "application/json")}))
+                    response.EnsureSuccessStatusCode();
             }
             catch (Exception exception)
             {
@@ -109,18 +111,22 @@ namespace SEA.App.Services
 
         public async Task<bool> CheckVersion(string url, string version)
         {
-            var response = await Send(() => new HttpRequestMessage(HttpMethod.Get, url + "version.txt"));
-            response.EnsureSuccessStatusCode();
-            return new Version(version) >= new Version((await response.Content.ReadAsStringAsync()).Trim());
+            using (var response = await Send(() => new HttpRequestMessage(HttpMethod.Get, url + "version.txt")))
+            {
+                response.EnsureSuccessStatusCode();
+                return new Version(version) >= new Version((await response.Content.ReadAsStringAsync()).Trim());
+            }
         }
 
         public async Task<string> DownloadUpdate(string url)
         {
-            var response = await Send(() => new HttpRequestMessage(HttpMethod.Get, url + "LannoliaEditSetup.exe"));
-            response.EnsureSuccessStatusCode();
-            var filePath = Path.Combine(Path.GetTempPath(), "LannoliaEditSetup.exe");
-            await Save(response, filePath);
-            return filePath;
+            using (var response = await Send(() => new HttpRequestMessage(HttpMethod.Get, url + "LannoliaEditSetup.exe")))
+            {
+                response.EnsureSuccessStatusCode();
+                var filePath = Path.Combine(Path.GetTempPath(), "LannoliaEditSetup.exe");
+                await Save(response, filePath);
+                return filePath;
+            }
         }
 
         private void SendUploads()
@@ -139,11 +145,11 @@ namespace SEA.App.Services
                 FileUploading?.Invoke(this, asset);
                 try
                 {
-                    var response = Send(() => new HttpRequestMessage(HttpMethod.Post, asset.UploadUrl)
+                    using (var response = Send(() => new HttpRequestMessage(HttpMethod.Post, asset.UploadUrl)
                     {
                         Content = new MultipartFormDataContent {{new ProgressContent(asset.FilePath, this), "file", asset.FileName}}
-                    }).Result;
-                    response.EnsureSuccessStatusCode();
+                    }).Result)
+                        response.EnsureSuccessStatusCode();
                     FileUploaded?.Invoke(this, asset);
                 }
                 catch (Exception exception)

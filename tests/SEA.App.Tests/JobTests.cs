@@ -116,6 +116,27 @@ namespace SEA.App.Tests
         }
 
         [Fact]
+        public async Task Open_ThroughALauncher_AcknowledgesAndWatchesTheEditorItHandsTheDocumentTo()
+        {
+            //The launcher starts "EXCEL", which stands open for a few seconds, and exits at once
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "launcher")).FullName;
+            File.Copy("/bin/sleep", Path.Combine(folder, "EXCEL"), true);
+            File.WriteAllText(Path.Combine(folder, "launch"), "\"$(dirname \"$0\")/EXCEL\" 4 &");
+            Environment.SetEnvironmentVariable("BROWSER", "sh " + Path.Combine(folder, "launch"));
+            try
+            {
+                var action = Action("launched.xlsx");
+                await Post(action);
+                Assert.NotNull(Ack(action, true));
+                Assert.True(WaitUntil(() => !File.Exists(LocalPath(action))));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("BROWSER", "timeout 6 tail -f");
+            }
+        }
+
+        [Fact]
         public async Task Open_InvalidActionIsIgnored_AndAFailedDownloadIsAcknowledgedAsFailed()
         {
             var invalid = Action("invalid.xlsx");
@@ -123,12 +144,16 @@ namespace SEA.App.Tests
             Assert.Equal(HttpStatusCode.OK, await Post(invalid));
             var notJson = await _https.PostAsync("https://localhost:17010/action", new StringContent("[1,"));
             Assert.Equal(HttpStatusCode.BadRequest, notJson.StatusCode);
+            var otherPage = new HttpRequestMessage(HttpMethod.Post, "https://localhost:17010/action") {Content = new StringContent(JsonConvert.SerializeObject(Action("elsewhere.xlsx")))};
+            otherPage.Headers.Add("Origin", "https://elsewhere.example");
+            Assert.Equal(HttpStatusCode.Forbidden, (await _https.SendAsync(otherPage)).StatusCode);
 
             var missing = Action("missing");
             missing.DownloadUrl = Url + "missing";
             await Post(missing);
             Assert.NotNull(Ack(missing, false));
             Assert.Null(_lannolia.WaitFor("GET /documents/invalid.xlsx", 1, 0));
+            Assert.Null(_lannolia.WaitFor("GET /documents/elsewhere.xlsx", 1, 0));
         }
 
         [Fact]

@@ -25,8 +25,7 @@ namespace SEA.App.Tests
 
         public ProgramFixture()
         {
-            //The editor stands open for a few seconds, then closes
-            Environment.SetEnvironmentVariable("BROWSER", "timeout 6 tail -f");
+            Environment.SetEnvironmentVariable("BROWSER", Editor);
             //The certificate goes next to the executable that runs the tests, as it goes next to the program's
             File.Copy(Certificate, Path.Combine(Application.StartupPath, "certificate.pfx"), true);
             var main = new Thread(() => typeof(BusinessLogic).Assembly.EntryPoint.Invoke(null, null)) {IsBackground = true};
@@ -34,6 +33,9 @@ namespace SEA.App.Tests
             main.Start();
             Lannolia.WaitFor("GET /updates/version.txt");
         }
+
+        //The editor stands open for a few seconds, then closes
+        public const string Editor = "timeout 6 tail -f";
 
         public static string Certificate => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "certificate.pfx");
     }
@@ -132,7 +134,7 @@ namespace SEA.App.Tests
             }
             finally
             {
-                Environment.SetEnvironmentVariable("BROWSER", "timeout 6 tail -f");
+                Environment.SetEnvironmentVariable("BROWSER", ProgramFixture.Editor);
             }
         }
 

@@ -120,10 +120,10 @@ namespace SEA.App.Tests
         [Fact]
         public async Task Open_ThroughALauncher_AcknowledgesAndWatchesTheEditorItHandsTheDocumentTo()
         {
-            //The launcher starts "EXCEL", which stands open for a few seconds, and exits at once
+            //The launcher starts "EXCEL", which stands open for a few seconds, and exits as soon as it runs
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "launcher")).FullName;
             File.Copy("/bin/sleep", Path.Combine(folder, "EXCEL"), true);
-            File.WriteAllText(Path.Combine(folder, "launch"), "\"$(dirname \"$0\")/EXCEL\" 4 &");
+            File.WriteAllText(Path.Combine(folder, "launch"), "\"$(dirname \"$0\")/EXCEL\" 4 & until grep -qx EXCEL /proc/$!/comm; do sleep 0.01; done");
             Environment.SetEnvironmentVariable("BROWSER", "sh " + Path.Combine(folder, "launch"));
             try
             {

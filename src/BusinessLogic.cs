@@ -347,8 +347,7 @@ namespace SEA.App
                     Directory.CreateDirectory(assetFolder);
                 }
 
-                var req = request;
-                req.LocalFilePath = await _client.DownloadAsset(new LannoliaAsset {SessionId = request.SessionGuid, DownloadUrl = request.DownloadUrl, MetadataName = request.Name});
+                request.LocalFilePath = await _client.DownloadAsset(new LannoliaAsset {SessionId = request.SessionGuid, DownloadUrl = request.DownloadUrl, MetadataName = request.Name});
 
                 if (string.IsNullOrEmpty(request.LocalFilePath))
                     return;

@@ -180,7 +180,7 @@ namespace SEA.App
                         _notificationService.InfoWithProgressBar("Downloading update.", false);
                         var filepath = await _client.DownloadUpdate(Resources.UpdatesDownloadUrl);
                         _notificationService.Info("Downloading update complete. Launching installer", false);
-                        System.Diagnostics.Process.Start(filepath, "-s");
+                        Process.Start(filepath, "-s");
                     }
                 } catch (Exception exception)
                 {
@@ -459,7 +459,7 @@ namespace SEA.App
                     if (attempts++ == SofficeAttempts)
                         throw new Exception("Found " + processes.Length + " instances of soffice.bin running.");
                     processes = Process.GetProcessesByName("soffice.bin");
-                    System.Threading.Tasks.Task.Delay(10).Wait();
+                    Task.Delay(10).Wait();
                 }
 
                 return processes[0].Id;

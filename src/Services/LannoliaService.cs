@@ -17,7 +17,6 @@ namespace SEA.App.Services
 {
     public class LannoliaService
     {
-        private const int UpgradeRequired = 426;
         private readonly HttpClient _httpClient = new HttpClient();
         private readonly AsyncRetryPolicy<HttpResponseMessage> _retryPolicy;
         private readonly string _path;
@@ -47,7 +46,7 @@ namespace SEA.App.Services
         {
             using (var response = await Send(() => new HttpRequestMessage(HttpMethod.Get, asset.DownloadUrl)))
             {
-                if ((int) response.StatusCode == UpgradeRequired)
+                if (response.StatusCode == HttpStatusCode.UpgradeRequired)
                     return null;
 
                 response.EnsureSuccessStatusCode();
@@ -162,7 +161,7 @@ namespace SEA.App.Services
         private async Task<HttpResponseMessage> Send(Func<HttpRequestMessage> request)
         {
             var response = await _retryPolicy.ExecuteAsync(() => _httpClient.SendAsync(request(), HttpCompletionOption.ResponseHeadersRead));
-            if ((int) response.StatusCode == UpgradeRequired)
+            if (response.StatusCode == HttpStatusCode.UpgradeRequired)
                 VersionMismatch?.Invoke(this, EventArgs.Empty);
             return response;
         }
